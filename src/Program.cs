@@ -164,8 +164,8 @@ class HkaSidecar
 
 			long prevInvoice, prevCredit, prevDebit;
 			// Counters are read before any command is sent, because success is decided only by
-			// comparing them with the values read after the loop. If the read throws, all three
-			// stay at 0.
+			// comparing them with the values read after the loop. If the read throws, nothing is
+			// sent and the read's error is reported.
 			ReadCorrelativos(fp, out prevInvoice, out prevCredit, out prevDebit);
 
 			bool allOk = true;
@@ -191,7 +191,8 @@ class HkaSidecar
 
 			long postInvoice, postCredit, postDebit;
 			// This read runs even after a rejected command, so a partially printed document can
-			// still show up in prev_number and post_number.
+			// still show up in prev_number and post_number. If it throws, the read's error is
+			// reported.
 			ReadCorrelativos(fp, out postInvoice, out postCredit, out postDebit);
 
 			// Determinar cual correlativo fiscal avanzo con este envio
@@ -308,18 +309,12 @@ class HkaSidecar
 	/// </summary>
 	static void ReadCorrelativos(Tfhka p, out long invoice, out long credit, out long debit)
 	{
-		// These defaults let a failed S1 read fall back to zeros. If both the before and after
-		// reads fail, nothing looks advanced and the emission is reported as not completed.
-		invoice = 0;
-		credit = 0;
-		debit = 0;
-		try {
-			var s1 = p.GetS1PrinterData();
-			invoice = Convert.ToInt64(s1.LastInvoiceNumber);
-			credit = Convert.ToInt64(s1.LastCreditNoteNumber);
-			debit = Convert.ToInt64(s1.LastDebitNoteNumber);
-		} catch {
-		}
+		// A failed S1 read throws to the caller, which reports its error: zeros in place of the
+		// counters would make the before and after comparison report a wrong result.
+		var s1 = p.GetS1PrinterData();
+		invoice = Convert.ToInt64(s1.LastInvoiceNumber);
+		credit = Convert.ToInt64(s1.LastCreditNoteNumber);
+		debit = Convert.ToInt64(s1.LastDebitNoteNumber);
 	}
 
 	// --- Lectura/impresion de reportes X y Z ---
@@ -659,8 +654,8 @@ class HkaSidecar
 		var result = new List<string>();
 
 		// This is a minimal scan, not a JSON parser. It takes the first "commands" key, then the
-		// first '[' after it and the first ']' after that, and keeps only the string literals
-		// found in between.
+		// first '[' after it, and keeps only the string literals found up to the first ']'
+		// outside a string. Without that ']', no command is kept.
 		var idx = json.IndexOf("\"commands\"", StringComparison.Ordinal);
 		if (idx < 0) return result;
 
@@ -668,7 +663,7 @@ class HkaSidecar
 		var end = json.IndexOf(']', start + 1);
 		if (start < 0 || end < 0) return result;
 
-		var body = json.Substring(start + 1, end - start - 1);
+		var body = json.Substring(start + 1);
 		bool inString = false;
 		var current = new StringBuilder();
 
@@ -685,6 +680,7 @@ class HkaSidecar
 						case '"': current.Append('"'); break;
 						case '\\': current.Append('\\'); break;
 						case '/': current.Append('/'); break;
+						case 'u': current.Append((char)Convert.ToInt32(body.Substring(i + 1, 4), 16)); i += 4; break;
 						default: current.Append(next); break;
 					}
 					continue;
@@ -700,9 +696,10 @@ class HkaSidecar
 				// Outside a string, commas, whitespace and non-string tokens are ignored, so
 				// numbers or nulls in the array produce no command.
 				if (ch == '"') inString = true;
+				else if (ch == ']') return result;
 			}
 		}
 
-		return result;
+		return new List<string>();
 	}
 }

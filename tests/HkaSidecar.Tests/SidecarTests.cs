@@ -102,6 +102,9 @@ public class SidecarTests : IDisposable
 		Assert.Equal(2, r.GetProperty("invoice_number").GetInt64());
 		Assert.Equal(1, r.GetProperty("prev_number").GetInt64());
 		Assert.Equal(2, r.GetProperty("post_number").GetInt64());
+		r = Run("""{"commands":["!000001000000001000Caf\u00e9 [x2]","\"000000500000001000Pan","101"]}""", "--emit");
+		Assert.Equal("Factura N 3", Text(r, "message"));
+		Assert.Contains("\t!000001000000001000Café [x2]\n", File.ReadAllText(printer));
 
 		Assert.Equal("Nota de credito N 1", Text(Run("""{"commands":["d1000001000000001000Cafe","101"]}""", "--emit"), "message"));
 		var file = Path.Combine(folder, "debit.json");
