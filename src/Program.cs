@@ -660,8 +660,7 @@ class HkaSidecar
 		if (idx < 0) return result;
 
 		var start = json.IndexOf('[', idx);
-		var end = json.IndexOf(']', start + 1);
-		if (start < 0 || end < 0) return result;
+		if (start < 0) return result;
 
 		var body = json.Substring(start + 1);
 		bool inString = false;
