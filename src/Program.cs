@@ -335,10 +335,10 @@ class HkaSidecar
 			string machineSerial = "", rif = "", printerDt = "", closureCounter = "";
 			try {
 				var s1 = fp.GetS1PrinterData();
-				machineSerial = S(s1.RegisteredMachineNumber);
-				rif = S(s1.RIF);
-				printerDt = S(s1.CurrentPrinterDateTime);
-				closureCounter = S(s1.DailyClosureCounter);
+				machineSerial = InvariantText(s1.RegisteredMachineNumber);
+				rif = InvariantText(s1.RIF);
+				printerDt = InvariantText(s1.CurrentPrinterDateTime);
+				closureCounter = InvariantText(s1.DailyClosureCounter);
 			} catch {
 			}
 
@@ -379,10 +379,10 @@ class HkaSidecar
 			string machineSerial = "", rif = "", printerDt = "", closureCounter = "";
 			try {
 				var s1 = fp.GetS1PrinterData();
-				machineSerial = S(s1.RegisteredMachineNumber);
-				rif = S(s1.RIF);
-				printerDt = S(s1.CurrentPrinterDateTime);
-				closureCounter = S(s1.DailyClosureCounter);
+				machineSerial = InvariantText(s1.RegisteredMachineNumber);
+				rif = InvariantText(s1.RIF);
+				printerDt = InvariantText(s1.CurrentPrinterDateTime);
+				closureCounter = InvariantText(s1.DailyClosureCounter);
 			} catch {
 			}
 
@@ -419,10 +419,10 @@ class HkaSidecar
 			string machineSerial = "", rif = "", printerDt = "", closureCounter = "";
 			try {
 				var s1 = fp.GetS1PrinterData();
-				machineSerial = S(s1.RegisteredMachineNumber);
-				rif = S(s1.RIF);
-				printerDt = S(s1.CurrentPrinterDateTime);
-				closureCounter = S(s1.DailyClosureCounter);
+				machineSerial = InvariantText(s1.RegisteredMachineNumber);
+				rif = InvariantText(s1.RIF);
+				printerDt = InvariantText(s1.CurrentPrinterDateTime);
+				closureCounter = InvariantText(s1.DailyClosureCounter);
 			} catch {
 			}
 
@@ -441,7 +441,7 @@ class HkaSidecar
 	}
 
 	/// <summary>Convierte cualquier valor del reporte (entero, decimal, fecha) a texto invariante.</summary>
-	static string S(object o)
+	static string InvariantText(object o)
 	{
 		// Null becomes an empty string, which PropsDump then skips.
 		if (o == null) return "";
@@ -470,40 +470,40 @@ class HkaSidecar
 		sb.Append(",\"rif\":").Append(JsonStr(rif));
 		sb.Append(",\"printer_datetime\":").Append(JsonStr(printerDt));
 		sb.Append(",\"daily_closure_counter\":").Append(JsonStr(closureCounter));
-		sb.Append(",\"last_z_number\":").Append(JsonStr(LastZNumber(kind, S(r.NumberOfLastZReport))));
-		sb.Append(",\"z_report_date\":").Append(JsonStr(S(r.ZReportDate)));
-		sb.Append(",\"last_invoice_date\":").Append(JsonStr(S(r.LastInvoiceDate)));
-		sb.Append(",\"free_sales\":").Append(JsonStr(S(r.FreeSalesTax)));
-		sb.Append(",\"general_rate1_sale\":").Append(JsonStr(S(r.GeneralRate1Sale)));
-		sb.Append(",\"general_rate1_tax\":").Append(JsonStr(S(r.GeneralRate1Tax)));
-		sb.Append(",\"reduced_rate2_sale\":").Append(JsonStr(S(r.ReducedRate2Sale)));
-		sb.Append(",\"reduced_rate2_tax\":").Append(JsonStr(S(r.ReducedRate2Tax)));
-		sb.Append(",\"additional_rate3_sale\":").Append(JsonStr(S(r.AdditionalRate3Sale)));
-		sb.Append(",\"additional_rate3_tax\":").Append(JsonStr(S(r.AdditionalRate3Tax)));
-		sb.Append(",\"free_debit\":").Append(JsonStr(S(r.FreeTaxDebit)));
-		sb.Append(",\"general_rate1_debit\":").Append(JsonStr(S(r.GeneralRateDebit)));
-		sb.Append(",\"general_rate1_tax_debit\":").Append(JsonStr(S(r.GeneralRateTaxDebit)));
-		sb.Append(",\"reduced_rate2_debit\":").Append(JsonStr(S(r.ReducedRateDebit)));
-		sb.Append(",\"reduced_rate2_tax_debit\":").Append(JsonStr(S(r.ReducedRateTaxDebit)));
-		sb.Append(",\"additional_rate3_debit\":").Append(JsonStr(S(r.AdditionalRateDebit)));
-		sb.Append(",\"additional_rate3_tax_debit\":").Append(JsonStr(S(r.AdditionalRateTaxDebit)));
-		sb.Append(",\"free_devolution\":").Append(JsonStr(S(r.FreeTaxDevolution)));
-		sb.Append(",\"general_rate_devolution\":").Append(JsonStr(S(r.GeneralRateDevolution)));
-		sb.Append(",\"general_rate_tax_devolution\":").Append(JsonStr(S(r.GeneralRateTaxDevolution)));
-		sb.Append(",\"reduced_rate_devolution\":").Append(JsonStr(S(r.ReducedRateDevolution)));
-		sb.Append(",\"reduced_rate_tax_devolution\":").Append(JsonStr(S(r.ReducedRateTaxDevolution)));
-		sb.Append(",\"additional_rate_devolution\":").Append(JsonStr(S(r.AdditionalRateDevolution)));
-		sb.Append(",\"additional_rate_tax_devolution\":").Append(JsonStr(S(r.AdditionalRateTaxDevolution)));
-		sb.Append(",\"igtf_base\":").Append(JsonStr(S(r.IgtfRateSales)));
-		sb.Append(",\"igtf_value\":").Append(JsonStr(S(r.IgtfRateTaxSales)));
-		sb.Append(",\"igtf_base_devolution\":").Append(JsonStr(S(r.IgtfRateDevolution)));
-		sb.Append(",\"igtf_value_devolution\":").Append(JsonStr(S(r.IgtfRateTaxDevolution)));
-		sb.Append(",\"igtf_base_debit\":").Append(JsonStr(S(r.IgtfRateDebit)));
-		sb.Append(",\"igtf_value_debit\":").Append(JsonStr(S(r.IgtfRateTaxDebit)));
-		sb.Append(",\"last_invoice_number\":").Append(JsonStr(S(r.NumberOfLastInvoice)));
-		sb.Append(",\"last_credit_note_number\":").Append(JsonStr(S(r.NumberOfLastCreditNote)));
-		sb.Append(",\"last_debit_note_number\":").Append(JsonStr(S(r.NumberOfLastDebitNote)));
-		sb.Append(",\"last_non_fiscal_number\":").Append(JsonStr(S(r.NumberOfLastNonFiscal)));
+		sb.Append(",\"last_z_number\":").Append(JsonStr(LastZNumber(kind, InvariantText(r.NumberOfLastZReport))));
+		sb.Append(",\"z_report_date\":").Append(JsonStr(InvariantText(r.ZReportDate)));
+		sb.Append(",\"last_invoice_date\":").Append(JsonStr(InvariantText(r.LastInvoiceDate)));
+		sb.Append(",\"free_sales\":").Append(JsonStr(InvariantText(r.FreeSalesTax)));
+		sb.Append(",\"general_rate1_sale\":").Append(JsonStr(InvariantText(r.GeneralRate1Sale)));
+		sb.Append(",\"general_rate1_tax\":").Append(JsonStr(InvariantText(r.GeneralRate1Tax)));
+		sb.Append(",\"reduced_rate2_sale\":").Append(JsonStr(InvariantText(r.ReducedRate2Sale)));
+		sb.Append(",\"reduced_rate2_tax\":").Append(JsonStr(InvariantText(r.ReducedRate2Tax)));
+		sb.Append(",\"additional_rate3_sale\":").Append(JsonStr(InvariantText(r.AdditionalRate3Sale)));
+		sb.Append(",\"additional_rate3_tax\":").Append(JsonStr(InvariantText(r.AdditionalRate3Tax)));
+		sb.Append(",\"free_debit\":").Append(JsonStr(InvariantText(r.FreeTaxDebit)));
+		sb.Append(",\"general_rate1_debit\":").Append(JsonStr(InvariantText(r.GeneralRateDebit)));
+		sb.Append(",\"general_rate1_tax_debit\":").Append(JsonStr(InvariantText(r.GeneralRateTaxDebit)));
+		sb.Append(",\"reduced_rate2_debit\":").Append(JsonStr(InvariantText(r.ReducedRateDebit)));
+		sb.Append(",\"reduced_rate2_tax_debit\":").Append(JsonStr(InvariantText(r.ReducedRateTaxDebit)));
+		sb.Append(",\"additional_rate3_debit\":").Append(JsonStr(InvariantText(r.AdditionalRateDebit)));
+		sb.Append(",\"additional_rate3_tax_debit\":").Append(JsonStr(InvariantText(r.AdditionalRateTaxDebit)));
+		sb.Append(",\"free_devolution\":").Append(JsonStr(InvariantText(r.FreeTaxDevolution)));
+		sb.Append(",\"general_rate_devolution\":").Append(JsonStr(InvariantText(r.GeneralRateDevolution)));
+		sb.Append(",\"general_rate_tax_devolution\":").Append(JsonStr(InvariantText(r.GeneralRateTaxDevolution)));
+		sb.Append(",\"reduced_rate_devolution\":").Append(JsonStr(InvariantText(r.ReducedRateDevolution)));
+		sb.Append(",\"reduced_rate_tax_devolution\":").Append(JsonStr(InvariantText(r.ReducedRateTaxDevolution)));
+		sb.Append(",\"additional_rate_devolution\":").Append(JsonStr(InvariantText(r.AdditionalRateDevolution)));
+		sb.Append(",\"additional_rate_tax_devolution\":").Append(JsonStr(InvariantText(r.AdditionalRateTaxDevolution)));
+		sb.Append(",\"igtf_base\":").Append(JsonStr(InvariantText(r.IgtfRateSales)));
+		sb.Append(",\"igtf_value\":").Append(JsonStr(InvariantText(r.IgtfRateTaxSales)));
+		sb.Append(",\"igtf_base_devolution\":").Append(JsonStr(InvariantText(r.IgtfRateDevolution)));
+		sb.Append(",\"igtf_value_devolution\":").Append(JsonStr(InvariantText(r.IgtfRateTaxDevolution)));
+		sb.Append(",\"igtf_base_debit\":").Append(JsonStr(InvariantText(r.IgtfRateDebit)));
+		sb.Append(",\"igtf_value_debit\":").Append(JsonStr(InvariantText(r.IgtfRateTaxDebit)));
+		sb.Append(",\"last_invoice_number\":").Append(JsonStr(InvariantText(r.NumberOfLastInvoice)));
+		sb.Append(",\"last_credit_note_number\":").Append(JsonStr(InvariantText(r.NumberOfLastCreditNote)));
+		sb.Append(",\"last_debit_note_number\":").Append(JsonStr(InvariantText(r.NumberOfLastDebitNote)));
+		sb.Append(",\"last_non_fiscal_number\":").Append(JsonStr(InvariantText(r.NumberOfLastNonFiscal)));
 		sb.Append(",\"report_props\":").Append(PropsDump(r));
 		sb.Append(",\"error\":0");
 		sb.Append(",\"message\":").Append(JsonStr(message));
@@ -542,7 +542,7 @@ class HkaSidecar
 			if (p.GetIndexParameters().Length > 0) continue;
 			string val;
 			try {
-				val = S(p.GetValue(r, null));
+				val = InvariantText(p.GetValue(r, null));
 			} catch {
 				continue;
 			}
