@@ -107,8 +107,7 @@ class HkaSidecar
 			}
 
 			try {
-				var st = fp.GetPrinterStatus();
-				status = Convert.ToInt32(st.PrinterStatusCode);
+				status = Convert.ToInt32(fp.GetPrinterStatus().PrinterStatusCode);
 			} catch {
 				status = 0;
 			}
@@ -211,9 +210,8 @@ class HkaSidecar
 			// failure, and a counter that advanced after a rejected command is also reported as a
 			// failure, keeping the rejection message.
 			var success = allOk && advanced;
-			long? postVal = success ? (long?)docPost : null;
 			var message = success ? label + " N " + docPost : (sendError ?? "El documento no se completo (correlativo no avanzo)");
-			PrintEmit(success, postVal, docPrev, docPost, 0, success ? 0 : 1, message);
+			PrintEmit(success, success ? docPost : null, docPrev, docPost, 0, success ? 0 : 1, message);
 			return 0;
 		} catch (Exception ex) {
 			PrintEmit(false, null, 0, 0, 0, 1, Describe(ex));
